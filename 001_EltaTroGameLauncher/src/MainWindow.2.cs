@@ -147,7 +147,7 @@ public partial class MainWindow
             // Each item keeps its index in the full list, so a card opens the right article even
             // when the view is filtered.
             var shown = list.Select((n, i) => new { n, i })
-                .Where(x => _newsCat == 0 || x.n.Tag == _newsCat).ToList();
+                .Where(x => _newsCat == 0 || TagName(x.n.Tag) == Cats[_newsCat]).ToList();
             var wrap = new WrapPanel();
             foreach (var x in shown)
                 wrap.Children.Add(NewsCard(x.n, x.i));

@@ -92,6 +92,7 @@ public partial class MainWindow : Window
     async System.Threading.Tasks.Task StartAsync()
     {
         await SelfUpdateBeforeLoginAsync();
+        DevPage();
     }
 
     /// <summary>
@@ -407,7 +408,7 @@ public partial class MainWindow : Window
         contact.Children.Add(Txt("ติดต่อทีมงาน", 15, "Tx", true));
         contact.Children.Add(Line("i-mail", "support@launcher.example", 12));
         contact.Children.Add(Line("i-fb", LauncherCore.Link(_newsData, "facebook")?.Replace("https://", "") ?? "", 8));
-        contact.Children.Add(Txt("ตอบกลับภายใน 24 ชั่วโมง · ทุกวัน 10:00–22:00 น.", 11, "Mu2", margin: 10));
+        contact.Children.Add(Txt("ตอบกลับภายใน 24 ชั่วโมง · ทุกวัน 10:00–22:00 น.", 11, "Mu2", top: 10));
         right.Children.Add(Rise(PanelBox(contact, new Thickness(20, 18, 20, 18)), 0.08));
 
         var sys = new StackPanel();

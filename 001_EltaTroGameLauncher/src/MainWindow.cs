@@ -9,13 +9,30 @@ namespace EltaTro.GameLauncher;
 public partial class MainWindow : Window
 {
     private bool _navLock;
-    private static readonly string[] Cats;
+    private static readonly string[] Cats = { "ทั้งหมด", "ประกาศ", "อัปเดต", "กิจกรรม" };
     private int _newsCat;
-    private static readonly string[] RankTabs;
+    private static readonly string[] RankTabs = { "ระยะทาง", "คอมโบ" };
     private int _rankTab;
-    private static readonly (string, string)[] Sections;
+    private static readonly (string, string)[] Sections =
+    {
+        ("disp", "การแสดงผล"), ("gen", "ทั่วไป"), ("game", "เกม"),
+        ("gfx", "ภาพและเสียงในเกม"), ("dl", "การดาวน์โหลด"), ("acc", "บัญชี"),
+    };
     private ContentControl? _setBody;
-    private static readonly (string, string)[] Faq;
+    private static readonly (string q, string a)[] Faq =
+    {
+        ("ค้างหน้า \"เคลื่อนย้ายเข้าสู่ Field\"", "ไฟล์เกมไม่ครบ (มักเป็น DataSub) กด \"ตรวจซ่อมไฟล์เกม\" ด้านขวา แล้วดูข้อมูลเครื่องว่า DataSub ครบ 20/20"),
+        ("เปิดครั้งแรกหน้าต่างเกมค้างนาน", "ครั้งแรกเกมเตรียมไฟล์ข้อมูล 1-2 นาที รอจนเสร็จ ครั้งต่อไปจะเร็ว"),
+        ("จอดำ / ภาพเพี้ยน / เปิดมาใหญ่เกินจอ", "ตั้งค่า > ภาพและเสียงในเกม > คืนค่าเริ่มต้น หรือเลือกโหมดหน้าต่างและความละเอียดที่เล็กลง"),
+        ("ภาพเบลอบนจอ 2K / 4K", "เลือกความละเอียดเท่าจอใน ตั้งค่า > ภาพและเสียงในเกม"),
+        ("โน้ตบุ๊กกระตุก", "เปิด \"ให้เกมใช้การ์ดจอแยก\" ใน ตั้งค่า > เกม แล้วเปิดเกมใหม่ และเสียบสายชาร์จ"),
+        ("ใช้บัญชีเดียวกันบนมือถือได้ไหม", "ได้ เข้าสู่ระบบด้วยไอดีเดิมบน iOS หรือ Android ข้อมูลอยู่ที่เซิร์ฟเวอร์เดียวกัน"),
+        ("\"โฟลเดอร์เกมเขียนไฟล์ไม่ได้\"", "ย้ายโฟลเดอร์ EltaTro ออกจาก Program Files ไปไว้เช่น C:\\Games\\EltaTro"),
+        ("\"กรุณาเปิดเกมผ่าน BrileVel.exe\"", "เปิดเกมจาก launcher นี้เท่านั้น"),
+        ("Windows แจ้งเตือน \"Windows protected your PC\"", "กด More info แล้วเลือก Run anyway"),
+        ("โปรแกรมกันไวรัสลบไฟล์", "ใส่โฟลเดอร์เกมในรายการยกเว้น (Exclusion) แล้วกด \"ตรวจซ่อมไฟล์เกม\""),
+        ("เกมปิดเอง", "กด \"ส่งรายงานปัญหา\" แล้วแนบไฟล์ rcxth_crash.log ในโฟลเดอร์เกม"),
+    };
     private int _server;
     private GameLink? _link;
     private bool _gameOn;
@@ -25,7 +42,7 @@ public partial class MainWindow : Window
     private bool _loggedIn;
     private LauncherCore.Profile? _profile;
     private string? _devMaint;
-    private static readonly IEasingFunction Ease;
+    private static readonly IEasingFunction Ease = new CubicEase { EasingMode = EasingMode.EaseOut };
     private System.Windows.Threading.DispatcherTimer? _toastTimer;
     private BarState _bar;
     private bool _patchOk;

@@ -323,11 +323,11 @@ public partial class MainWindow : Window
         if (_gameOn) { Say(L("ปิดเกมก่อนแล้วค่อยตรวจไฟล์")); return; }
         // Repair is refused while the bar shows a check, an update or other work in progress, so
         // two patch runs are not started at once.
-        if (_bar is BarState.NotReady or BarState.Update or BarState.Busy)
+        if (_bar is BarState.Checking or BarState.Updating or BarState.Paused or BarState.Starting)
         { Say(L("กำลังตรวจสอบไฟล์")); return; }
         // Moves to the home page first so the progress of the repair run can be seen there.
         Go("home", 0);
         Say(L("กำลังตรวจซ่อมไฟล์เกม"));
-        PatchAsync(repair: true, fresh: true);
+        PatchAsync(force: true, full: true);
     }
 }
