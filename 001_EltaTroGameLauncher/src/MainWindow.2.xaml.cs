@@ -316,4 +316,14 @@ public partial class MainWindow
         }
         catch { return Environment.OSVersion.VersionString; }
     }
+
+    WrapPanel? _sizes;
+    void RenderSizes() => throw new NotImplementedException();
+    void OptSetFullscreen(bool on) => throw new NotImplementedException();
+    void OptSetVolume(string name, double value) => throw new NotImplementedException();
+    void OptSet(string name, string value) => throw new NotImplementedException();
+    void OptGroup(string title, (string name, string label)[] options) => throw new NotImplementedException();
+    static string CpuName() => throw new NotImplementedException();
+    static List<string> GraphicsChips() => throw new NotImplementedException();
+    static int RamGb() => throw new NotImplementedException();
 }

@@ -626,4 +626,8 @@ public partial class MainWindow : Window
         _tray?.Dispose();
         System.Windows.Application.Current.Shutdown();
     }
+
+    void ShowGameAlreadyRunning() => throw new NotImplementedException();
+    void FailStart(string message) => throw new NotImplementedException();
+    void FailLaunch(string message) => throw new NotImplementedException();
 }
