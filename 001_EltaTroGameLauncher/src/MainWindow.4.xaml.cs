@@ -627,7 +627,28 @@ public partial class MainWindow : Window
         System.Windows.Application.Current.Shutdown();
     }
 
-    void ShowGameAlreadyRunning() => throw new NotImplementedException();
-    void FailStart(string message) => throw new NotImplementedException();
-    void FailLaunch(string message) => throw new NotImplementedException();
+    /// <summary>The Blocked bar that RefreshReady shows while the game runs.</summary>
+    void ShowGameAlreadyRunning()
+    {
+        // Ready is set first because RefreshReady leaves a Starting bar untouched.
+        _bar = BarState.Ready;
+        RefreshReady();
+    }
+
+    /// <summary>A start that failed before the game was launched: the bar back to Ready and the reason as a toast.</summary>
+    void FailStart(string message)
+    {
+        _bar = BarState.Ready;
+        RefreshReady();
+        Say(message);
+    }
+
+    /// <summary>A launch that failed after _gameOn was set: the game link goes too.</summary>
+    void FailLaunch(string message)
+    {
+        _gameOn = false;
+        _link?.Dispose();
+        _link = null;
+        FailStart(message);
+    }
 }
