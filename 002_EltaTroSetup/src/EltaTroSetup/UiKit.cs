@@ -134,7 +134,7 @@ internal sealed class Bar : Control
         {
             // Value is a fraction from 0 to 1. Anything outside is clamped, so 1.2 fills the bar
             // and -0.1 empties it.
-            _v = Math.Clamp(value, 0, 1);
+            _v = Math.Max(0, Math.Min(1, value));
             Invalidate();
         }
     }
