@@ -218,6 +218,7 @@ public static class Loc
         ["เปิด \"ให้เกมใช้การ์ดจอแยก\" ใน ตั้งค่า > เกม แล้วเปิดเกมใหม่ และเสียบสายชาร์จ"] = "Turn on \"Use the dedicated graphics card\" in Settings > Game, restart the game and plug in the charger.",
         ["ใช้บัญชีเดียวกันบนมือถือได้ไหม"] = "Can I use the same account on a phone?",
         ["ได้ เข้าสู่ระบบด้วยไอดีเดิมบน iOS หรือ Android ข้อมูลอยู่ที่เซิร์ฟเวอร์เดียวกัน"] = "Yes. Log in with the same ID on iOS or Android; your data is on the same server.",
+        ["โฟลเดอร์เกมเขียนไฟล์ไม่ได้"] = "The game folder cannot be written",
         ["\"โฟลเดอร์เกมเขียนไฟล์ไม่ได้\""] = "\"The game folder cannot be written\"",
         ["ย้ายโฟลเดอร์ EltaTro ออกจาก Program Files ไปไว้เช่น C:\\Games\\EltaTro"] = "Move the EltaTro folder out of Program Files, for example to C:\\Games\\EltaTro.",
         ["\"กรุณาเปิดเกมผ่าน BrileVel.exe\""] = "\"Please start the game through BrileVel.exe\"",
