@@ -88,7 +88,8 @@ internal sealed class SetupForm : Form
             BackColor = Ui.Field,
             ForeColor = Ui.Text,
             BorderStyle = BorderStyle.FixedSingle,
-            Text = o.Dir ?? Path.Combine(Path.GetPathRoot(Environment.SystemDirectory) ?? "", "Games", "EltaTro"),
+            // The system drive; Mono gives no system folder, so there it is "/".
+            Text = o.Dir ?? Path.Combine(Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar), "Games", "EltaTro"),
         };
         _browse = Ui.Button(_body, Translate("browse"), 560, 0, 132, primary: false);
         _browse.Click += (_, _) =>
