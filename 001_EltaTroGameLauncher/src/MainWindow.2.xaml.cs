@@ -318,12 +318,91 @@ public partial class MainWindow
     }
 
     WrapPanel? _sizes;
-    void RenderSizes() => throw new NotImplementedException();
-    void OptSetFullscreen(bool on) => throw new NotImplementedException();
-    void OptSetVolume(string name, double value) => throw new NotImplementedException();
-    void OptSet(string name, string value) => throw new NotImplementedException();
-    void OptGroup(string title, (string name, string label)[] options) => throw new NotImplementedException();
-    static string CpuName() => throw new NotImplementedException();
-    static List<string> GraphicsChips() => throw new NotImplementedException();
-    static int RamGb() => throw new NotImplementedException();
+
+    /// <summary>
+    /// One chip for each common size that fits the screen, and the screen's own size; the size in
+    /// option.xml is chosen. Drawn again after a click, so a refused write shows the old choice.
+    /// </summary>
+    void RenderSizes()
+    {
+        var xml = File.ReadAllText(OptionFile!);
+        var (sw, sh) = ScreenSize();
+        (int w, int h)[] common = [(1280, 720), (1366, 768), (1600, 900), (1920, 1080), (2560, 1440), (3440, 1440), (3840, 2160)];
+        (int w, int h)[] sizes = [.. common.Where(s => s.w <= sw && s.h <= sh).Append((sw, sh)).Distinct()];
+        int.TryParse(OptionValue(xml, "width"), out var w);
+        int.TryParse(OptionValue(xml, "height"), out var h);
+        _sizes!.Children.Clear();
+        _sizes.Children.Add(Seg(sizes.Select(s => $"{s.w}×{s.h}{SizeLabel(s)}").ToArray(), Array.IndexOf(sizes, (w, h)), i =>
+        {
+            OptWrite(("width", sizes[i].w.ToString(CultureInfo.InvariantCulture)), ("height", sizes[i].h.ToString(CultureInfo.InvariantCulture)));
+            RenderSizes();
+        }));
+    }
+
+    void OptSetFullscreen(bool on) => OptWrite(("fullscreen", on ? "true" : "false"));
+
+    void OptSetVolume(string name, double value) => OptWrite((name, value.ToString("0.##", CultureInfo.InvariantCulture)));
+
+    void OptSet(string name, string value) => OptWrite((name, value));
+
+    /// <summary>
+    /// A heading and one switch row for each option, added to the graphics section's panel, the
+    /// one that holds the size chips.
+    /// </summary>
+    void OptGroup(string title, (string name, string label)[] options)
+    {
+        var panel = (WpfPanel)_sizes!.Parent;
+        var xml = File.ReadAllText(OptionFile!);
+        var head = Cap(L(title), 11, "Mu");
+        head.Margin = new Thickness(0, 16, 0, 0);
+        panel.Children.Add(head);
+        foreach (var (name, label) in options)
+            panel.Children.Add(Row(label, "", Toggle(OptionValue(xml, name) == "true", v => OptSet(name, v ? "true" : "false"))));
+    }
+
+    static string CpuName()
+    {
+        try
+        {
+            using var k = RegistryActual.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0");
+            return (k?.GetValue("ProcessorNameString") as string)?.Trim() is { Length: > 0 } name ? name : "-";
+        }
+        catch { return "-"; }
+    }
+
+    /// <summary>The display adapters' names from the registry's display class, each once.</summary>
+    static List<string> GraphicsChips()
+    {
+        var chips = new List<string>();
+        try
+        {
+            using var cls = RegistryActual.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}");
+            foreach (var sub in cls?.GetSubKeyNames() ?? [])
+            {
+                // Only the numbered adapter keys: "Properties" is closed to users.
+                if (!int.TryParse(sub, out _)) continue;
+                using var k = cls!.OpenSubKey(sub);
+                if (k?.GetValue("DriverDesc") is string d && !chips.Contains(d)) chips.Add(d);
+            }
+        }
+        catch { }
+        return chips;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    struct MemoryStatusEx
+    {
+        public uint Length, MemoryLoad;
+        public ulong TotalPhys, AvailPhys, TotalPageFile, AvailPageFile, TotalVirtual, AvailVirtual, AvailExtendedVirtual;
+    }
+
+    [DllImport("kernel32.dll")]
+    static extern bool GlobalMemoryStatusEx(ref MemoryStatusEx status);
+
+    /// <summary>Installed memory in whole GB: 16 GB less what the hardware keeps still shows 16.</summary>
+    static int RamGb()
+    {
+        var m = new MemoryStatusEx { Length = (uint)Marshal.SizeOf<MemoryStatusEx>() };
+        return GlobalMemoryStatusEx(ref m) ? (int)Math.Round(m.TotalPhys / 1073741824.0) : 0;
+    }
 }

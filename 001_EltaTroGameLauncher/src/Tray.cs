@@ -1,10 +1,34 @@
+using WinForms = System.Windows.Forms;
+
 namespace EltaTro.GameLauncher;
 
 /// <summary>The launcher's icon next to the clock while it hides.</summary>
 public sealed class Tray : IDisposable
 {
-    public Tray(string openText, string quitText, Action open, Action quit) => throw new NotImplementedException();
-    public bool Visible { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-    public void Balloon(string title, string text) => throw new NotImplementedException();
-    public void Dispose() => throw new NotImplementedException();
+    private readonly WinForms.NotifyIcon _icon;
+
+    /// <summary>A double-click and the first menu item open the launcher; the second quits.</summary>
+    public Tray(string openText, string quitText, Action open, Action quit)
+    {
+        var menu = new WinForms.ContextMenuStrip();
+        menu.Items.Add(openText, null, (_, _) => open());
+        menu.Items.Add(quitText, null, (_, _) => quit());
+        _icon = new WinForms.NotifyIcon
+        {
+            Icon = System.Drawing.SystemIcons.Application,
+            Text = openText,
+            ContextMenuStrip = menu,
+        };
+        _icon.DoubleClick += (_, _) => open();
+    }
+
+    public bool Visible { get => _icon.Visible; set => _icon.Visible = value; }
+
+    public void Balloon(string title, string text) => _icon.ShowBalloonTip(5000, title, text, WinForms.ToolTipIcon.Info);
+
+    public void Dispose()
+    {
+        _icon.ContextMenuStrip?.Dispose();
+        _icon.Dispose();
+    }
 }
