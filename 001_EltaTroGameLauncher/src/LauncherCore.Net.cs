@@ -15,16 +15,16 @@ public static partial class LauncherCore
 
     sealed record ProfileReply(long Cash, bool Gm, List<CharacterCard> Chars);
 
-    /// <summary>True when the login server's port takes a connection within a few seconds.</summary>
+    /// <summary>True when the login server's port takes a connection within a few seconds; false for an unusable address.</summary>
     public static async Task<bool> PingAsync(ServerEntry server)
     {
         using var tcp = new TcpClient();
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(3));
         try { await tcp.ConnectAsync(server.Host, server.Port, cts.Token); return true; }
-        catch (Exception e) when (e is SocketException or OperationCanceledException) { return false; }
+        catch (Exception e) when (e is SocketException or OperationCanceledException or ArgumentException) { return false; }
     }
 
-    /// <summary>A ticket and profile, or the server's own error text.</summary>
+    /// <summary>A ticket and profile, or the server's own error text, else the unreachable message.</summary>
     public static async Task<(string? ticket, string? error, Profile? profile)> LoginAsync(ServerEntry server, string user, string pass, string? localVersion)
     {
         LoginReply? r;
@@ -33,11 +33,11 @@ public static partial class LauncherCore
             using var res = await Http.PostAsJsonAsync($"http://{server.Host}:{server.Port}/login", new { user, pass, version = localVersion });
             r = await res.Content.ReadFromJsonAsync<LoginReply>();
         }
-        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or JsonException)
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or JsonException or UriFormatException)
         {
             return (null, Loc.T("ต่อเซิร์ฟเวอร์ไม่ได้"), null);
         }
-        if (r?.Ticket == null) return (null, r?.Error, null);
+        if (r?.Ticket == null) return (null, string.IsNullOrEmpty(r?.Error) ? Loc.T("ต่อเซิร์ฟเวอร์ไม่ได้") : r.Error, null);
         return (r.Ticket, null, r.Profile == null ? null : new Profile(r.Profile.Cash, r.Profile.Chars, r.Profile.Gm));
     }
 

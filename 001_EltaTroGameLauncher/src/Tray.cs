@@ -24,7 +24,12 @@ public sealed class Tray : IDisposable
 
     public bool Visible { get => _icon.Visible; set => _icon.Visible = value; }
 
-    public void Balloon(string title, string text) => _icon.ShowBalloonTip(5000, title, text, WinForms.ToolTipIcon.Info);
+    /// <summary>The balloon refuses an empty text, so a title alone is shown as the text.</summary>
+    public void Balloon(string title, string text)
+    {
+        if (string.IsNullOrEmpty(text)) (title, text) = ("", title ?? "");
+        if (text.Length > 0) _icon.ShowBalloonTip(5000, title, text, WinForms.ToolTipIcon.Info);
+    }
 
     public void Dispose()
     {

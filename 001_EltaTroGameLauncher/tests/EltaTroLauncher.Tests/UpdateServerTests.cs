@@ -64,6 +64,7 @@ public class UpdateServerTests : IClassFixture<UpdateServerFixture>
         Assert.True(await LauncherCore.PingAsync(_s.Server));
         var closed = new ServerEntry { Host = "127.0.0.1", Port = UpdateServerFixture.FreePort(), PatchPort = UpdateServerFixture.FreePort() };
         Assert.False(await LauncherCore.PingAsync(closed));
+        Assert.False(await LauncherCore.PingAsync(new ServerEntry()));
         var news = await LauncherCore.NewsAsync(closed, CancellationToken.None);
         Assert.True(news.Banner == null && news.Items.Count == 0 && news.Maintenance == null);
     }
