@@ -177,7 +177,7 @@ public static class Loc
         ["อัปเดต Launcher ไม่สำเร็จ ใช้ตัวเดิมต่อได้"] = "The Launcher update failed. This Launcher stays in use.",
         ["Launcher ตัวใหม่เปิดไม่ขึ้น จึงใช้ตัวเดิมต่อ"] = "The new Launcher did not start, so this one stays in use.",
         // บัญชี / ตั้งค่าเกม / ช่วยเหลือ
-        ["คัดลอก ID"] = "Copy ID", ["คัดลอกแล้ว"] = "Copied", ["อีเมล"] = "Email", ["เปลี่ยนอีเมล"] = "Change email",
+        ["คัดลอก ID"] = "Copy ID", ["คัดลอกแล้ว"] = "Copied", ["คัดลอกไม่ได้"] = "Could not copy", ["อีเมล"] = "Email", ["เปลี่ยนอีเมล"] = "Change email",
         ["เปลี่ยนรหัสผ่าน"] = "Change password", ["ยืนยันตัวตนสองขั้นตอน"] = "Two-step verification",
         ["ออกจากระบบบนเครื่องนี้"] = "Log out on this PC",
         ["ปิดเกมก่อน (เกมเขียน option.xml ทับตอนปิด)"] = "Close the game first (it overwrites option.xml when it closes)",

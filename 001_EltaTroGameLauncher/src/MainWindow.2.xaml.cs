@@ -72,7 +72,7 @@ public partial class MainWindow
         Grid.SetColumn(info, 1);
         card.Children.Add(info);
 
-        var copy = Btn2("คัดลอก ID", () => { Copy(_user); Say(L("คัดลอกแล้ว")); }, "i-copy", false);
+        var copy = Btn2("คัดลอก ID", () => Say(L(Copy(_user) ? "คัดลอกแล้ว" : "คัดลอกไม่ได้")), "i-copy", false);
         Grid.SetColumn(copy, 2);
         card.Children.Add(copy);
 
@@ -249,9 +249,9 @@ public partial class MainWindow
 
     /// <summary>
     /// Clipboard access can throw when another process holds the clipboard, so the copy is dropped
-    /// rather than crashing the UI.
+    /// rather than crashing the UI, and false tells the caller that nothing was copied.
     /// </summary>
-    void Copy(string text) { try { Clipboard.SetText(text); } catch { } }
+    bool Copy(string text) { try { Clipboard.SetText(text); return true; } catch { return false; } }
 
     // ------------------------------ System info ------------------------------
 

@@ -416,7 +416,7 @@ public partial class MainWindow : Window
         var sysTitle = Txt("ข้อมูลเครื่อง", 15, "Tx", true);
         sysTitle.VerticalAlignment = VerticalAlignment.Center;
         sysHead.Children.Add(sysTitle);
-        var copyBtn = Btn2("คัดลอก", () => { Copy(SysText()); Say(L("คัดลอกข้อมูลเครื่องแล้ว")); }, "i-copy");
+        var copyBtn = Btn2("คัดลอก", () => Say(L(Copy(SysText()) ? "คัดลอกข้อมูลเครื่องแล้ว" : "คัดลอกไม่ได้")), "i-copy");
         copyBtn.Height = 30;
         copyBtn.Padding = new Thickness(10, 0, 10, 0);
         copyBtn.FontSize = 12;
@@ -502,12 +502,11 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// The mail link carries only a subject; system info goes to the clipboard for the user to
-    /// paste, and the toast says so.
+    /// paste, and the toast says whether that worked.
     /// </summary>
     void OnReport()
     {
-        Copy(SysText());
-        Say(L("คัดลอกข้อมูลเครื่องแล้ว วางในอีเมลถึงทีมงาน"));
+        Say(L(Copy(SysText()) ? "คัดลอกข้อมูลเครื่องแล้ว วางในอีเมลถึงทีมงาน" : "คัดลอกไม่ได้"));
         OpenUrl("mailto:support@launcher.example?subject=" + Uri.EscapeDataString("Nitro Launcher"));
     }
 }
