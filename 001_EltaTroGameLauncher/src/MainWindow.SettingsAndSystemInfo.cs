@@ -12,7 +12,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using Microsoft.Win32;
 using DragEventArgs = System.Windows.DragEventArgs;
-using RegistryActual = Microsoft.Win32.Registry;
 using System.Runtime.InteropServices;
 using WinForms = System.Windows.Forms;
 using WpfButton = System.Windows.Controls.Button;
@@ -305,7 +304,7 @@ public partial class MainWindow
     {
         try
         {
-            using var k = RegistryActual.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
+            using var k = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
             // A missing key or a non-numeric CurrentBuild yields 0, which falls through to the
             // runtime's own version string.
             var build = int.TryParse(k?.GetValue("CurrentBuild") as string, out var b) ? b : 0;
@@ -364,7 +363,7 @@ public partial class MainWindow
     {
         try
         {
-            using var k = RegistryActual.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0");
+            using var k = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0");
             return (k?.GetValue("ProcessorNameString") as string)?.Trim() is { Length: > 0 } name ? name : "-";
         }
         catch { return "-"; }
@@ -376,7 +375,7 @@ public partial class MainWindow
         var chips = new List<string>();
         try
         {
-            using var cls = RegistryActual.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}");
+            using var cls = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}");
             foreach (var sub in cls?.GetSubKeyNames() ?? [])
             {
                 // Only the numbered adapter keys: "Properties" is closed to users.
