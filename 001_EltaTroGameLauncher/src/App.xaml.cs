@@ -8,8 +8,6 @@ namespace EltaTro.GameLauncher;
 
 public partial class App : Application
 {
-    private const string OneLauncher = "Global\\EltaTroLauncher_One_v1";
-
     // Single-instance lock held while this process runs.
     private static Mutex? _one;
     private const string OneName = "Global\\EltaTroLauncher_One_v1";
