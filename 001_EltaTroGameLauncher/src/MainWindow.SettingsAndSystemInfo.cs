@@ -85,28 +85,28 @@ public partial class MainWindow
             {
                 // Level is clamped to 1..50 so the pack URI always points at one of the bundled
                 // level images. Type 1 picks the m set and any other value picks f.
-                var avatar2 = new WpfImage { Source = new System.Windows.Media.Imaging.BitmapImage(new Uri($"pack://application:,,,/Assets/Level/{(c.Type == 1 ? "m" : "f")}{Math.Clamp(c.Level, 1, 50)}.png")), Width = 36, Height = 36 };
+                var levelIcon = new WpfImage { Source = new System.Windows.Media.Imaging.BitmapImage(new Uri($"pack://application:,,,/Assets/Level/{(c.Type == 1 ? "m" : "f")}{Math.Clamp(c.Level, 1, 50)}.png")), Width = 36, Height = 36 };
                 // Nearest-neighbour scaling keeps the small pixel-art level icons sharp when WPF
                 // scales them.
-                RenderOptions.SetBitmapScalingMode(avatar2, BitmapScalingMode.NearestNeighbor);
+                RenderOptions.SetBitmapScalingMode(levelIcon, BitmapScalingMode.NearestNeighbor);
 
-                var grid2 = new Grid { Height = 56 };
-                grid2.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-                grid2.ColumnDefinitions.Add(new ColumnDefinition());
-                grid2.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-                grid2.Children.Add(avatar2);
+                var characterGrid = new Grid { Height = 56 };
+                characterGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+                characterGrid.ColumnDefinitions.Add(new ColumnDefinition());
+                characterGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+                characterGrid.Children.Add(levelIcon);
 
                 var namePanel = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
                 namePanel.Children.Add(new TextBlock { Text = c.Name, FontSize = 14 });
                 namePanel.Children.Add(Txt($"Lv.{c.Level}", 12, "Mu", false, 0, false));
                 Grid.SetColumn(namePanel, 1);
-                grid2.Children.Add(namePanel);
+                characterGrid.Children.Add(namePanel);
 
                 var money = new TextBlock { Text = c.Money.ToString("N0", CultureInfo.InvariantCulture) + " Rain", FontSize = 13, VerticalAlignment = VerticalAlignment.Center };
                 Grid.SetColumn(money, 2);
-                grid2.Children.Add(money);
+                characterGrid.Children.Add(money);
 
-                var row = new Border { BorderThickness = new Thickness(0, 0, 0, 1), Child = grid2 };
+                var row = new Border { BorderThickness = new Thickness(0, 0, 0, 1), Child = characterGrid };
                 row.SetResourceReference(Border.BorderBrushProperty, "Ln");
                 panel.Children.Add(row);
             }
