@@ -78,10 +78,7 @@ public partial class MainWindow : Window
         {
             var rb = new RadioButton { Style = (Style)FindResource("SideItem"), Content = L(label),
                 IsChecked = key == _setSection, GroupName = "Side" + _page };
-            // Copying the tuple item into a local fixes the section key that each handler
-            // captures.
-            var k = key;
-            rb.Checked += (_, _) => { _setSection = k; ShowSection(); };
+            rb.Checked += (_, _) => { _setSection = key; ShowSection(); };
             side.Children.Add(rb);
         }
         grid.Children.Add(Rise(side));
