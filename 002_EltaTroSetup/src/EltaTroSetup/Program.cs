@@ -147,7 +147,7 @@ internal static class Program
         var opts = Opts.Parse(args);
         // An explicit --lang wins over the system setting. Otherwise the low 10 bits of the LANGID
         // are the primary language, and 0x1E (30) is Thai; any other UI language gets English.
-        Localizer.IsEnglish = opts.Lang != null ? opts.Lang == "en" : ((int)GetUserDefaultUILanguage() & 0x3FF) != 0x1E;
+        Localizer.IsEnglish = opts.Lang != null ? opts.Lang == "en" : (GetUserDefaultUILanguage() & 0x3FF) != 0x1E;
         // Catches UI-thread exceptions here instead of letting them end the process, so the
         // handler below can log them first.
         Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
